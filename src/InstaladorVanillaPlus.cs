@@ -50,6 +50,11 @@ namespace InstaladorVanillaPlus
         private const string MC_VERSION = "1.21.1";
         private const string LOADER = "fabric";
         /// <summary>
+        /// The Modrinth API address. The MODRINTH_API environment variable replaces it, for example
+        /// with a local stand-in.
+        /// </summary>
+        private static readonly string MODRINTH_API = Environment.GetEnvironmentVariable("MODRINTH_API") ?? "https://api.modrinth.com/v2";
+        /// <summary>
         /// The text shown and copied matches the 3072 MB suggested after installing (-Xmx3072M).
         /// </summary>
         private const string JVM_ARGS = "-Xms1536M -Xmx3072M -XX:+UseZGC -XX:+ZGenerational -XX:+AlwaysPreTouch -XX:+DisableExplicitGC";
@@ -305,7 +310,7 @@ namespace InstaladorVanillaPlus
 
                     // A failed request, such as an unknown slug, throws and ends the whole run.
                     // RunInstallAsync reports it, and options.txt is then left untouched.
-                    string pJson = wc.DownloadString("https://api.modrinth.com/v2/project/" + curr);
+                    string pJson = wc.DownloadString(MODRINTH_API + "/project/" + curr);
                     var pObj = ser.Deserialize<Dictionary<string, object>>(pJson);
                     string pId = pObj["id"].ToString();
                     string slug = pObj["slug"].ToString();
@@ -315,7 +320,7 @@ namespace InstaladorVanillaPlus
                     // fetched twice.
                     downloaded.Add(pId);
 
-                    string vJson = wc.DownloadString("https://api.modrinth.com/v2/project/" + pId + "/version?loaders=" + encodedLoaders + "&game_versions=" + encodedVers);
+                    string vJson = wc.DownloadString(MODRINTH_API + "/project/" + pId + "/version?loaders=" + encodedLoaders + "&game_versions=" + encodedVers);
                     var vList = ser.Deserialize<ArrayList>(vJson);
                     if (vList == null || vList.Count == 0) { Log("[WARN] Sin version para " + slug); continue; }
 
