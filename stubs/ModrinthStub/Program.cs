@@ -52,13 +52,13 @@ namespace ModrinthStub
             Dictionary<string, object> project = parts.Length >= 3 && parts[0] == "v2" && parts[1] == "project"
                 ? projects.FirstOrDefault(p => (string)p["id"] == parts[2] || (string)p["slug"] == parts[2]) : null;
 
-            object body;
             if (parts.Length == 2 && parts[0] == "files" && files.Contains(parts[1]))
             {
                 Send(ctx, "application/java-archive", Encoding.UTF8.GetBytes("Stand-in mod file " + parts[1]));
                 return;
             }
-            else if (project != null && parts.Length == 3)
+            object body;
+            if (project != null && parts.Length == 3)
                 body = new Dictionary<string, object> { { "id", project["id"] }, { "slug", project["slug"] } };
             else if (project != null && parts.Length == 4 && parts[3] == "version")
                 // A filter keeps a version when its list shares an entry with the one asked for.
