@@ -428,7 +428,7 @@ namespace InstaladorVanillaPlus
             // Keys absent from the file, or every key when there is no file, are appended at the
             // end.
             foreach (var kv in rules) { if (!found.Contains(kv.Key)) lines.Add(kv.Key + ":" + kv.Value); }
-            File.WriteAllLines(optFile, lines, Encoding.UTF8);
+            File.WriteAllLines(optFile, lines, new UTF8Encoding(false));
             Log(">>> options.txt optimizado para 6 GB RAM + Grafica Integrada Ryzen.");
         }
 

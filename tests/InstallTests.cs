@@ -101,6 +101,8 @@ namespace InstaladorVanillaPlus.Tests
             File.Delete(opt);
             Run(false, true);
             Assert.Equal(all, File.ReadAllLines(opt));
+            // No byte-order mark: the game would read it as part of the first key.
+            Assert.Equal((byte)'r', File.ReadAllBytes(opt)[0]);
         }
 
         [Fact]
