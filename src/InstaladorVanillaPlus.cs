@@ -285,10 +285,9 @@ namespace InstaladorVanillaPlus
             ser.MaxJsonLength = 52428800;
             var downloaded = new HashSet<string>();
             var queue = new Queue<string>(CLIENT_MODS);
-            // Modrinth expects these filters as URL-encoded JSON arrays. They are written out
-            // literally, so changing LOADER or MC_VERSION does not change them.
-            string encodedLoaders = Uri.EscapeDataString("[\"fabric\"]");
-            string encodedVers = Uri.EscapeDataString("[\"1.21.1\"]");
+            // Modrinth expects these filters as URL-encoded JSON arrays.
+            string encodedLoaders = Uri.EscapeDataString("[\"" + LOADER + "\"]");
+            string encodedVers = Uri.EscapeDataString("[\"" + MC_VERSION + "\"]");
             int count = 0;
 
             using (WebClient wc = new WebClient())
