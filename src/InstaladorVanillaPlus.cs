@@ -163,8 +163,8 @@ namespace InstaladorVanillaPlus
             }
 
             // SKLauncher
-            string skPath = Path.Combine(appData, ".minecraft", "sklauncher");
-            if (Directory.Exists(skPath) || File.Exists(Path.Combine(appData, ".minecraft", "sklauncher_profiles.json")))
+            string skPath = Path.Combine(defaultMc, "sklauncher");
+            if (Directory.Exists(skPath) || File.Exists(Path.Combine(defaultMc, "sklauncher_profiles.json")))
             {
                 cmbLaunchers.Items.Add(new LauncherEntry { Name = "SKlauncher", Path = defaultMc });
             }
